@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Xunit;
+
+// The jobs share the registry, the data folder and static caches.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Garrinia.Tests
+{
+    static class H
+    {
+        /// <summary>
+        /// Runs one job through the bridge's dispatch, as the page sends it (single quotes stand
+        /// for double quotes).
+        /// </summary>
+        public static object Run(string json, MainForm form = null)
+        {
+            Dictionary<string, object> m = Js.Obj(json.Replace('\'', '"'));
+            return Bridge.Run(form, Js.GetS(m, "cmd", ""), m);
+        }
+
+        public static Dictionary<string, object> Obj(object o) { return (Dictionary<string, object>)o; }
+
+        static string StubState { get { return Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".local/share/ZalteVia-stubs"); } }
+
+        /// <summary>What the stand-ins for Windows programs have recorded so far.</summary>
+        public static string HostLog
+        {
+            get { string f = Path.Combine(StubState, "host.log"); return File.Exists(f) ? File.ReadAllText(f) : ""; }
+        }
+
+        public static string PowerScheme { get { return File.ReadAllText(Path.Combine(StubState, "powercfg.scheme")).Trim(); } }
+
+        /// <summary>The WMI stand-in's repository, next to its assembly.</summary>
+        public static string WmiFile { get { return Path.Combine(Path.GetDirectoryName(typeof(System.Management.ManagementObject).Assembly.Location), "wmi.json"); } }
+
+        public static void Gpus(params string[] names)
+        {
+            File.WriteAllText(WmiFile, Js.Str(new Dictionary<string, object>
+            {
+                { "Win32_VideoController", Array.ConvertAll(names, n => (object)new Dictionary<string, object> { { "Name", n } }) },
+                { "Win32_ComputerSystem", new object[] { new Dictionary<string, object> { { "TotalPhysicalMemory", 17179869184L } } } },
+                { "Win32_NetworkAdapterConfiguration", new object[]
+                    {
+                        Nic(1, true), Nic(2, true), Nic(3, false)
+                    } }
+            }));
+        }
+
+        static object Nic(int index, bool enabled)
+        {
+            return new Dictionary<string, object> { { "Index", index }, { "IPEnabled", enabled }, { "DNSServerSearchOrder", null } };
+        }
+
+        public static string TempDir()
+        {
+            string d = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "work", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+    }
+}
