@@ -30,6 +30,13 @@ namespace Garrinia.Tests
             get { string f = Path.Combine(StubState, "host.log"); return File.Exists(f) ? File.ReadAllText(f) : ""; }
         }
 
+        /// <summary>Waits for a program that the code started without waiting to record its call.</summary>
+        public static void AssertLogged(string call)
+        {
+            for (int i = 0; i < 100 && !HostLog.Contains(call); i++) System.Threading.Thread.Sleep(100);
+            Assert.Contains(call, HostLog);
+        }
+
         public static string PowerScheme { get { return File.ReadAllText(Path.Combine(StubState, "powercfg.scheme")).Trim(); } }
 
         /// <summary>The WMI stand-in's repository, next to its assembly.</summary>
