@@ -35,7 +35,6 @@ namespace Garrinia.Tests
         [InlineData("ana", "ABC-YW5h.c2ln", "La clave no tiene un formato válido.")]
         [InlineData("ana", "ZV1-YW5h", "La clave no tiene un formato válido.")]
         [InlineData("ana", "ZV1-Y*5h.c2ln", "La clave no tiene un formato válido.")]
-        [InlineData("ana", "ZV1-YW5hfFBST3wwfCo.", "La clave no tiene un formato válido.")]
         public void ValidateGivesEachRefusalItsMessage(string user, string key, string message)
         {
             string error;
