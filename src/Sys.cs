@@ -279,10 +279,10 @@ namespace Garrinia
         {
             try
             {
-                // A missing service or value ends in the catch, and -1 signals that the start type
+                // A missing service or value reads as null, and -1 signals that the start type
                 // could not be read.
                 object v = Regx.Read("HKLM", @"SYSTEM\CurrentControlSet\Services\" + name, "Start").Value;
-                return Convert.ToInt32(v);
+                return v == null ? -1 : Convert.ToInt32(v);
             }
             catch { return -1; }
         }

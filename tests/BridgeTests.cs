@@ -42,6 +42,11 @@ namespace Garrinia.Tests
 
                 var ex = Assert.Throws<InvalidOperationException>(() => H.Run("{'cmd':'services.set','name':'RpcSs','start':4}"));
                 Assert.Equal("Este servicio es crítico para Windows y no se puede desactivar.", ex.Message);
+
+                ex = Assert.Throws<InvalidOperationException>(() => H.Run("{'cmd':'services.set','name':'ZvNoExiste','start':3}"));
+                Assert.Equal("No se pudo leer el servicio.", ex.Message);
+                Assert.DoesNotContain("zvnoexiste", Regx.SubKeys("HKLM", @"SYSTEM\CurrentControlSet\Services").Select(n => n.ToLowerInvariant()));
+                Assert.False(Ledger.Has("manual-svc-ZvNoExiste"));
             }
             finally { Regx.DeleteKey("HKLM", TestService); Ledger.ClearAll(); }
         }
