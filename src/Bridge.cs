@@ -83,7 +83,7 @@ namespace Garrinia
                 case "tweaks": return TweakEngine.List();
                 case "tweaks.apply": return TweakEngine.Apply(Js.GetList(m, "ids"));
                 case "tweaks.revert":
-                    if (!Ledger.Revert(Js.GetS(m, "id", ""), out error)) throw new InvalidOperationException(error);
+                    if (!Ledger.Revert(Js.GetS(m, "tweak", ""), out error)) throw new InvalidOperationException(error);
                     return true;
                 case "backups": return Ledger.List();
                 case "backups.revertAll":
@@ -117,10 +117,10 @@ namespace Garrinia
                 case "tools.reboot": Sys.Reboot(Js.GetI(m, "seconds", 5)); return true;
 
                 case "games": return Games.List(Js.GetB(m, "force", false));
-                case "games.preset": return Games.Preset(Js.GetS(m, "id", ""));
-                case "games.export": return Games.Export(Js.GetS(m, "id", ""));
-                case "games.gpu": return Games.ApplyGpuPreference(Js.GetS(m, "id", ""));
-                case "games.folder": Games.OpenFolder(Js.GetS(m, "id", ""), Js.GetS(m, "kind", "")); return true;
+                case "games.preset": return Games.Preset(Js.GetS(m, "game", ""));
+                case "games.export": return Games.Export(Js.GetS(m, "game", ""));
+                case "games.gpu": return Games.ApplyGpuPreference(Js.GetS(m, "game", ""));
+                case "games.folder": Games.OpenFolder(Js.GetS(m, "game", ""), Js.GetS(m, "kind", "")); return true;
                 case "log": return Log.Tail(Js.GetI(m, "lines", 200));
                 default: throw new InvalidOperationException("Comando desconocido: " + cmd);
             }

@@ -74,12 +74,12 @@ namespace Garrinia.Tests
         public void ShowsAndExportsAGamePreset()
         {
             List();
-            var preset = H.Obj(H.Obj(H.Run("{'cmd':'games.preset','id':'cs2'}"))["preset"]);
+            var preset = H.Obj(H.Obj(H.Run("{'id':8,'cmd':'games.preset','game':'cs2'}"))["preset"]);
             Assert.Equal("CS2 · Máximo FPS competitivo", preset["profile"]);
             Assert.Equal(3, preset["tier"]);
             Assert.Contains(((List<object>)preset["settings"]).Select(H.Obj), r => (string)r["name"] == "NVIDIA Reflex");
 
-            string file = (string)H.Run("{'cmd':'games.export','id':'cs2'}");
+            string file = (string)H.Run("{'id':8,'cmd':'games.export','game':'cs2'}");
             Assert.Equal(Path.Combine(Paths.Root, "juegos", "cs2.txt"), file);
             Assert.Contains("ZalteVia · Preset de Counter-Strike 2", File.ReadAllText(file));
         }
@@ -89,23 +89,23 @@ namespace Garrinia.Tests
         {
             var games = List();
             string exe = (string)games["cs2"]["exe"];
-            Assert.Equal("Alto rendimiento aplicado a cs2.exe", H.Run("{'cmd':'games.gpu','id':'cs2'}"));
+            Assert.Equal("Alto rendimiento aplicado a cs2.exe", H.Run("{'id':8,'cmd':'games.gpu','game':'cs2'}"));
             Assert.Equal("GpuPreference=2;", Regx.Read("HKCU", @"Software\Microsoft\DirectX\UserGpuPreferences", exe).Value);
-            Assert.StartsWith("No se encontró el ejecutable", (string)H.Run("{'cmd':'games.gpu','id':'rust'}"));
+            Assert.StartsWith("No se encontró el ejecutable", (string)H.Run("{'id':8,'cmd':'games.gpu','game':'rust'}"));
         }
 
         [Fact]
         public void OpensAGameFolder()
         {
             var games = List();
-            H.Run("{'cmd':'games.folder','id':'steam-620','kind':'game'}");
+            H.Run("{'id':8,'cmd':'games.folder','game':'steam-620','kind':'game'}");
             H.AssertLogged("explorer.exe " + games["steam-620"]["path"]);
         }
 
         [Fact]
         public void AnUnknownGameIsReported()
         {
-            var ex = Assert.Throws<InvalidOperationException>(() => H.Run("{'cmd':'games.preset','id':'nada'}"));
+            var ex = Assert.Throws<InvalidOperationException>(() => H.Run("{'id':8,'cmd':'games.preset','game':'nada'}"));
             Assert.Equal("Juego no encontrado: nada", ex.Message);
         }
 
@@ -113,7 +113,7 @@ namespace Garrinia.Tests
         static string Scale()
         {
             List();
-            var rows = (List<object>)H.Obj(H.Obj(H.Run("{'cmd':'games.preset','id':'rust'}"))["preset"])["settings"];
+            var rows = (List<object>)H.Obj(H.Obj(H.Run("{'id':8,'cmd':'games.preset','game':'rust'}"))["preset"])["settings"];
             return (string)rows.Select(H.Obj).First(r => (string)r["name"] == "Escala de resolución")["value"];
         }
 
