@@ -389,8 +389,8 @@ namespace Garrinia
                 error = "Windows bloqueó el cambio (servicio protegido).";
                 return false;
             }
-            // Parar el servicio si se desactiva
-            if (start == 4 || start == 3)
+            // Parar el servicio si se desactiva, o si pasa a manual y no es crítico
+            if (start == 4 || (start == 3 && !IsServiceProtected(name)))
             {
                 CmdResult r = Cmd.Run("sc.exe", "stop \"" + name + "\"", 12000);
                 Log.Write("sc stop " + name + " -> " + r.Code + " " + r.Text.Trim());

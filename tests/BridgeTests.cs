@@ -42,13 +42,17 @@ namespace Garrinia.Tests
 
                 var ex = Assert.Throws<InvalidOperationException>(() => H.Run("{'cmd':'services.set','name':'RpcSs','start':4}"));
                 Assert.Equal("Este servicio es crítico para Windows y no se puede desactivar.", ex.Message);
+                Regx.Write("HKLM", @"SYSTEM\CurrentControlSet\Services\RpcSs", "Start", "dword", 2);
+                H.Run("{'cmd':'services.set','name':'RpcSs','start':3}");
+                Assert.Equal(3, Sys.GetServiceStart("RpcSs"));
+                Assert.DoesNotContain("sc.exe stop RpcSs", H.HostLog); // a critical service keeps running
 
                 ex = Assert.Throws<InvalidOperationException>(() => H.Run("{'cmd':'services.set','name':'ZvNoExiste','start':3}"));
                 Assert.Equal("No se pudo leer el servicio.", ex.Message);
                 Assert.DoesNotContain("zvnoexiste", Regx.SubKeys("HKLM", @"SYSTEM\CurrentControlSet\Services").Select(n => n.ToLowerInvariant()));
                 Assert.False(Ledger.Has("manual-svc-ZvNoExiste"));
             }
-            finally { Regx.DeleteKey("HKLM", TestService); Ledger.ClearAll(); }
+            finally { Regx.DeleteKey("HKLM", TestService); Regx.DeleteKey("HKLM", @"SYSTEM\CurrentControlSet\Services\RpcSs"); Ledger.ClearAll(); }
         }
 
         [Fact]
