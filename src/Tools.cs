@@ -45,14 +45,16 @@ namespace Garrinia
             var dirs = new List<string>();
             dirs.Add(Path.GetTempPath());
             dirs.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp"));
-            foreach (string d in dirs)
+            for (int i = 0; i < dirs.Count; i++)
             {
+                string d = dirs[i];
                 try
                 {
-                    // A missing folder is skipped; any error while listing a folder skips the
-                    // whole folder.
+                    // A missing folder is skipped; its subfolders join the list, so an error while
+                    // listing one folder skips only that folder.
                     if (!Directory.Exists(d)) continue;
-                    foreach (string f in Directory.GetFiles(d, "*", SearchOption.AllDirectories))
+                    dirs.AddRange(Directory.GetDirectories(d));
+                    foreach (string f in Directory.GetFiles(d))
                     {
                         try
                         {

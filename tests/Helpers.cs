@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using Xunit;
 
 // The jobs share the registry, the data folder and static caches.
@@ -65,6 +66,25 @@ namespace Garrinia.Tests
             string d = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "work", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(d);
             return d;
+        }
+
+        struct CapHeader { public uint Version; public int Pid; }
+        struct CapData { public uint Effective, Permitted, Inheritable; }
+        [DllImport("libc")] static extern int capget(ref CapHeader header, [Out] CapData[] data);
+        [DllImport("libc")] static extern int capset(ref CapHeader header, CapData[] data);
+        [DllImport("libc", EntryPoint = "chmod")] public static extern int Chmod(string path, uint mode);
+
+        /// <summary>Runs a step on this thread without root's right to read and write any file, as a plain user runs it.</summary>
+        public static T AsAPlainUser<T>(Func<T> step)
+        {
+            var header = new CapHeader { Version = 0x20080522 };
+            var caps = new CapData[2];
+            capget(ref header, caps);
+            uint effective = caps[0].Effective;
+            caps[0].Effective &= ~6u; // CAP_DAC_OVERRIDE, CAP_DAC_READ_SEARCH
+            capset(ref header, caps);
+            try { return step(); }
+            finally { caps[0].Effective = effective; capset(ref header, caps); }
         }
     }
 }

@@ -48,7 +48,11 @@ namespace Garrinia.Tests
             Assert.StartsWith(Environment.GetEnvironmentVariable("HOME"), temp); // never the machine's own
             Directory.CreateDirectory(Path.Combine(temp, "sub"));
             File.WriteAllBytes(Path.Combine(temp, "sub", "basura.tmp"), new byte[2 * 1048576]);
-            var result = H.Obj(H.Run("{'cmd':'tools.cleanTemp'}"));
+            string unreadable = Directory.CreateDirectory(Path.Combine(temp, "ajena")).FullName;
+            H.Chmod(unreadable, 0);
+            Dictionary<string, object> result;
+            try { result = H.Obj(H.AsAPlainUser(() => H.Run("{'cmd':'tools.cleanTemp'}"))); }
+            finally { H.Chmod(unreadable, 0x1ed); }
             Assert.False(File.Exists(Path.Combine(temp, "sub", "basura.tmp")));
             Assert.True((double)result["mb"] >= 2.0);
             Assert.Contains("Clear-RecycleBin -Force:True", H.HostLog);
