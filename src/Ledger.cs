@@ -91,7 +91,7 @@ namespace Garrinia
                 Paths.Ensure();
                 File.WriteAllText(Paths.LedgerFile, Js.Str(raw), Encoding.UTF8);
             }
-            catch (Exception ex) { Log.Error("Ledger.Save", ex); }
+            catch (Exception ex) { Log.Error("Ledger.Save", ex); throw; }
         }
 
         /// <summary>
@@ -104,6 +104,9 @@ namespace Garrinia
             lock (Gate)
             {
                 Dictionary<string, object> raw = LoadRaw();
+                // A file that did not read as a ledger is kept, not written over.
+                if (!raw.ContainsKey("items") && File.Exists(Paths.LedgerFile))
+                    throw new InvalidOperationException("No se pudo leer el archivo de copias de seguridad; no se sobrescribe.");
                 Dictionary<string, object> items = ItemsMap(raw);
                 List<object> stack = items.ContainsKey(tweakId) ? AsList(items[tweakId]) : null;
                 if (stack == null) stack = new List<object>();
