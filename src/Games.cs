@@ -1310,11 +1310,9 @@ namespace Garrinia
                     break;
 
                 case "fc25":
-                    // Add does not replace the sports rows with similar names; it appends extra
-                    // rows after them.
-                    Add(p.Rows, "Público", "Bajo", "El público animado consume CPU y GPU.");
-                    Add(p.Rows, "Césped", "Bajo", "El césped 3D es más caro de lo que parece.");
-                    Add(p.Rows, "Límite de FPS", "Sin límite / 120", "FC responde mejor sin V-Sync.");
+                    Set(p.Rows, "Público / gradas", "Bajo", "El público animado consume CPU y GPU.");
+                    Set(p.Rows, "Césped / hierba", "Bajo", "El césped 3D es más caro de lo que parece.");
+                    Set(p.Rows, "Límite de FPS", "Sin límite / 120", "FC responde mejor sin V-Sync.");
                     p.Notes.Add("Activa el modo de rendimiento si el menú ofrece la opción.");
                     break;
 
@@ -1433,9 +1431,9 @@ namespace Garrinia
             {
                 GameItem g = FindItem(id);
                 if (g == null) throw new InvalidOperationException("Juego no encontrado: " + id);
-                // "config" uses CfgPath when set, otherwise the game folder. Catalog CfgHint
-                // values can be relative placeholders that do not exist on disk.
-                string target = kind == "config" && !string.IsNullOrEmpty(g.CfgPath) ? g.CfgPath : g.Path;
+                // "config" uses CfgPath when it exists on disk, otherwise the game folder. Catalog
+                // CfgHint values can be relative placeholders that do not exist.
+                string target = kind == "config" && (Directory.Exists(g.CfgPath) || File.Exists(g.CfgPath)) ? g.CfgPath : g.Path;
                 if (string.IsNullOrEmpty(target)) throw new InvalidOperationException("El juego no tiene una carpeta válida.");
                 OpenPath(target);
             }

@@ -159,10 +159,9 @@ namespace Garrinia
                     {
                         foreach (ManagementObject o in s.Get())
                         {
-                            string n = Convert.ToString(o["Name"]);
-                            // Duplicate names are skipped so identical adapters appear once,
-                            // though the duplicate test uses the untrimmed name.
-                            if (!string.IsNullOrEmpty(n) && !list.Contains(n)) list.Add(n.Trim());
+                            string n = Convert.ToString(o["Name"]).Trim();
+                            // Duplicate names are skipped so identical adapters appear once.
+                            if (!string.IsNullOrEmpty(n) && !list.Contains(n)) list.Add(n);
                         }
                     }
                 }
