@@ -434,14 +434,14 @@ namespace Garrinia
                     if (!File.Exists(vdf)) continue;
                     string text = File.ReadAllText(vdf);
                     // Se aceptan entradas "path" "ruta" y entradas numeradas "n" "X:\ruta".
-                    foreach (System.Text.RegularExpressions.Match m in Regex.Matches(text,
-                        "\"path\"\\s+\"([^\"]+)\"", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                    foreach (Match m in Regex.Matches(text,
+                        "\"path\"\\s+\"([^\"]+)\"", RegexOptions.IgnoreCase))
                         AddRoot(roots, m.Groups[1].Value.Replace(@"\\", @"\"));
                     // Matches numbered entries ("1" "D:\\Games") whose value starts with a drive
                     // letter. Doubled backslashes are collapsed because VDF escapes them, so
                     // "D:\\\\Lib" becomes "D:\\Lib".
-                    foreach (System.Text.RegularExpressions.Match m in Regex.Matches(text,
-                        "^\\s*\"\\d+\"\\s+\"([A-Za-z]:[^\"]*)\"", System.Text.RegularExpressions.RegexOptions.Multiline))
+                    foreach (Match m in Regex.Matches(text,
+                        "^\\s*\"\\d+\"\\s+\"([A-Za-z]:[^\"]*)\"", RegexOptions.Multiline))
                         AddRoot(roots, m.Groups[1].Value.Replace(@"\\", @"\"));
                 }
                 catch (Exception ex) { Log.Error("Games.SteamRoots", ex); }
@@ -1272,7 +1272,6 @@ namespace Garrinia
                     break;
 
                 case "eldenring":
-                case "eldlenring":
                     p.Profile = "ELDEN RING · 60 FPS estables";
                     Set(p.Rows, "Límite de FPS", "60", "El juego está bloqueado a 60 FPS por diseño.");
                     Set(p.Rows, "Ray Tracing", "Desactivado", "El RT de Elden Ring es muy caro para una RTX 3050.");
