@@ -39,7 +39,7 @@ namespace Garrinia
                 }
 
                 Paths.Ensure();
-                Log.Write("===== Inicio ZalteVia 1.0.0 =====");
+                Log.Write("===== Inicio ZalteVia " + AppInfo.Version + " =====");
                 Log.Write("Windows " + Sys.OsName + " " + Sys.OsVersionLabel + " | admin=" + Sys.IsAdmin + " | hwid=" + Hwid.Value);
 
                 try

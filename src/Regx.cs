@@ -97,7 +97,7 @@ namespace Garrinia
                     // Binary data is stored as Base64 text and numeric kinds as a 64-bit integer,
                     // so the record survives a JSON round trip.
                     if (value is byte[]) r.Value = Convert.ToBase64String((byte[])value);
-                    else if (value is string[]) r.Value = (string[])value;
+                    else if (value is string[]) r.Value = value;
                     else if (kind == RegistryValueKind.DWord || kind == RegistryValueKind.QWord) r.Value = Convert.ToInt64(value);
                     else r.Value = Convert.ToString(value);
                 }

@@ -193,7 +193,7 @@ namespace Garrinia
         // JSON
         public static object Info()
         {
-            var d = new System.Collections.Generic.Dictionary<string, object>();
+            var d = new Dictionary<string, object>();
             d["os"] = OsName;
             d["osEdition"] = OsEdition;
             d["osVersion"] = OsVersionLabel;
@@ -212,7 +212,7 @@ namespace Garrinia
             d["admin"] = IsAdmin;
             d["uptime"] = Uptime;
             d["hwid"] = Hwid.Value;
-            d["appVersion"] = "1.0.0";
+            d["appVersion"] = AppInfo.Version;
             d["root"] = Paths.Root;
 
             try
@@ -377,13 +377,11 @@ namespace Garrinia
             if (current < 0) { error = "No se pudo leer el servicio."; return false; }
 
             // Seguro para el ledger
-            var v = new RegVal();
-            v.Hive = "HKLM"; v.Path = @"SYSTEM\CurrentControlSet\Services\" + name; v.Name = "Start"; v.Exists = true; v.Kind = "dword"; v.Value = current;
             // The current value is saved to the ledger before writing, so the change can be
             // reverted.
             Ledger.PushService(name, current, "ajuste manual de servicio");
 
-            if (!Regx.Write("HKLM", v.Path, "Start", "dword", start))
+            if (!Regx.Write("HKLM", @"SYSTEM\CurrentControlSet\Services\" + name, "Start", "dword", start))
             {
                 error = "Windows bloqueó el cambio (servicio protegido).";
                 return false;
@@ -441,7 +439,7 @@ namespace Garrinia
             {
                 var da = a as Dictionary<string, object>;
                 var db = b as Dictionary<string, object>;
-                return System.Convert.ToDouble(db["ram"]).CompareTo(System.Convert.ToDouble(da["ram"]));
+                return Convert.ToDouble(db["ram"]).CompareTo(Convert.ToDouble(da["ram"]));
             });
             // Processes are sorted by working set, largest first, and capped at 60 rows.
             if (list.Count > 60) list = list.GetRange(0, 60);
